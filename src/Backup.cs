@@ -1,0 +1,19 @@
+using System.IO.Compression;
+
+namespace StaffFolio;
+
+/// <summary>What a backup file will be restored as.</summary>
+public record BackupInfo(string CompanyName, DateTime Made, int SchemaVersion, int Documents);
+
+/// <summary>
+/// A restore was refused because the password is missing or wrong, kept apart from
+/// any other failure.
+/// </summary>
+public class BackupPasswordException : InvalidOperationException
+{
+    /// <summary>
+    /// Being an InvalidOperationException too, it must be caught before any general handler for
+    /// that type.
+    /// </summary>
+    public BackupPasswordException(string message) : base(message) { }
+}
