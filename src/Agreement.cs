@@ -1,7 +1,6 @@
 using System;
 using System.IO.Compression;
 using System.Windows;
-using System.Windows.Controls;
 using Microsoft.Win32;
 
 namespace StaffFolio;

@@ -12,7 +12,7 @@ namespace StaffFolio;
 public static class AgreementService
 {
     /// <summary>Merge tags the template can contain, for the "you can use" list.</summary>
-    public static readonly (string Tag, string Meaning)[] Tags =
+    public static readonly (string Tag, string Detail)[] Tags =
     {
         ("Employee Name", "first and last name"),
         ("First Name", ""), ("Last Name", ""),

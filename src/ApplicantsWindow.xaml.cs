@@ -214,8 +214,8 @@ public partial class ApplicantsWindow : Window
         var employee = Applicants.ToEmployee(applicant, opening, DateTime.Today);
         // The applicant is linked and marked Hired only after this add and StartBenefits, so
         // EmployeeId takes employee.Id as it stands after them.
-        _db.AddEmployees((employee, null!));
-        _db.StartBenefits(employee);
+        _db.AddEmployees(new[] { (employee, (PayRate?)null) });
+        _db.StartBenefits(new[] { employee });
 
         applicant.EmployeeId = employee.Id;
         applicant.Stage = "Hired";

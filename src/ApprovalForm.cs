@@ -34,8 +34,8 @@ public static class ApprovalForm
         var form = new FormPdf();
 
         form.Line("Employment Agreement Approval", true, 20, 20, "0.12 0.23 0.37 rg");
-        form.Line(company.Name, gap: 24);
-        form.Line("Employee: " + employee.FirstName + " " + employee.LastName, bold: true, gap: 16);
+        form.Line(company.Name, space: 24);
+        form.Line("Employee: " + employee.FirstName + " " + employee.LastName, bold: true, space: 16);
         if (employee.Position.Length > 0)
         {
             form.Line("Position: " + employee.Position, size: 10.5);

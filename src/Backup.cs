@@ -17,3 +17,14 @@ public class BackupPasswordException : InvalidOperationException
     /// </summary>
     public BackupPasswordException(string message) : base(message) { }
 }
+
+/// <summary>How a backup file is locked, as LockOf reads it.</summary>
+public enum BackupLock
+{
+    /// <summary>The backup is not encrypted.</summary>
+    None,
+    /// <summary>This computer's key opens it.</summary>
+    ThisComputer,
+    /// <summary>Its own password is needed.</summary>
+    Password
+}

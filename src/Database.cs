@@ -1429,7 +1429,7 @@ public class Database
         b.Id = Convert.ToInt64(cmd.ExecuteScalar());
     }
 
-    public List<Benefit> GetBenefits(long ownerId)
+    public List<Benefit> GetBenefits(long ownerId = 0)
     {
         using var conn = Open();
         return ReadBenefits(conn, ownerId);
@@ -1517,7 +1517,7 @@ public class Database
 
     // ---- settings ----
 
-    public string GetSetting(string name, string fallback)
+    public string GetSetting(string name, string fallback = "")
     {
         using var conn = Open();
         using var cmd = Command(conn, "SELECT Value FROM Setting WHERE Name = @n;", ("@n", name));

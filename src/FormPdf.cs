@@ -41,11 +41,11 @@ public class FormPdf
 
     /// <summary>Draws one line of text; drawn in the left margin so the form's left text
     /// is laid out the same way as the full-width rules and boxes beneath it.</summary>
-    public void Line(string text, bool bold = false, double size = 10.5, double moveDown = 14,
+    public void Line(string text, bool bold = false, double size = 10.5, double space = 14,
         string color = Black)
     {
         Write(bold ? "F2" : "F1", size, Left, Y, text, color);
-        Y -= moveDown;
+        Y -= space;
     }
 
     /// <summary>

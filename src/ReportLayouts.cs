@@ -477,3 +477,53 @@ public static class ReportLayouts
             .OrderBy(l => l.Name, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
 }
+
+/// <summary>What kind of value a column holds, as KindOf reads it.</summary>
+public enum ColumnKind
+{
+    Text,
+    Date,
+    Number
+}
+
+public class ReportFilter
+{
+    public string Column { get; set; } = "";
+    public string Test { get; set; } = "is";
+    public string Value { get; set; } = "";
+}
+
+public class ReportSort
+{
+    public string Column { get; set; } = "";
+    public bool Descending { get; set; }
+}
+
+public class ReportLayout
+{
+    public string Name { get; set; } = "";
+    public string Report { get; set; } = "";
+    public List<string> Columns { get; set; } = new();
+    public List<ReportFilter> Filters { get; set; } = new();
+    public List<ReportSort> Sorts { get; set; } = new();
+    public string GroupBy { get; set; } = "";
+
+    /// <summary>
+    /// True only when every part is empty, meaning the report shows as it would by default.
+    /// </summary>
+    public bool IsPlain => Columns.Count == 0 && Filters.Count == 0 && Sorts.Count == 0 && GroupBy.Length == 0;
+
+    /// <summary>
+    /// Lists and the filter and sort objects are new, so editing the copy never changes this
+    /// layout.
+    /// </summary>
+    public ReportLayout Copy() => new()
+    {
+        Name = Name,
+        Report = Report,
+        Columns = Columns.ToList(),
+        GroupBy = GroupBy,
+        Filters = Filters.Select(f => new ReportFilter { Column = f.Column, Test = f.Test, Value = f.Value }).ToList(),
+        Sorts = Sorts.Select(s => new ReportSort { Column = s.Column, Descending = s.Descending }).ToList(),
+    };
+}
