@@ -57,15 +57,7 @@ public static class EmployeeImport
             {
                 // The first column matched to the key is used. A missing column or a short row
                 // gives "".
-                var index = -1;
-                for (var i = 0; i < keys.Count; i++)
-                {
-                    if (keys[i] == key)
-                    {
-                        index = i;
-                        break;
-                    }
-                }
+                var index = keys.ToList().IndexOf(key);
                 return index < 0 || index >= row.Length ? "" : row[index].Trim();
             }
 
