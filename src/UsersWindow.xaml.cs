@@ -121,7 +121,7 @@ public partial class UsersWindow : Window
             return;
         }
 
-        var window = new UserWindow(ReferenceEquals(user, _current) ? UserWindowMode.ChangeOwnPassword : UserWindowMode.ResetPassword, _list, user, null, Secure.PcKey) { Owner = this };
+        var window = new UserWindow(ReferenceEquals(user, _current) ? UserWindowMode.ChangeOwn : UserWindowMode.SetForOther, _list, user, null, Secure.PcKey) { Owner = this };
         if (window.ShowDialog() != true)
         {
             return;

@@ -4,6 +4,21 @@ using System.Windows.Controls;
 
 namespace StaffFolio;
 
+/// <summary>Why UserWindow was opened, which decides what it shows.</summary>
+public enum UserWindowMode
+{
+	/// <summary>The first user on this PC, who becomes its administrator.</summary>
+	First,
+	/// <summary>An administrator adds a user.</summary>
+	Add,
+	/// <summary>Someone changes their own password.</summary>
+	ChangeOwn,
+	/// <summary>An administrator sets another user's password.</summary>
+	SetForOther,
+	/// <summary>An administrator sets a new password with the recovery code.</summary>
+	Recover
+}
+
 // The window where someone sets up the first user, adds a user, or
 // sets a password. What it shows depends on why it was opened.
 public partial class UserWindow : Window
