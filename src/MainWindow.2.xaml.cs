@@ -280,7 +280,7 @@ namespace StaffFolio
                 Title = title,
                 OriginalName = Path.GetFileName(path)
             };
-            document.StoredPath = DocumentStore.Import(_db!, document.EmployeeId, document.Section, path, copy: false);
+            document.StoredPath = DocumentStore.Import(_db!, document.EmployeeId, document.Section, path, move: false);
             Vault.SaveNewDocument(_db!, document);
 
             RemoveIfIncoming(path);

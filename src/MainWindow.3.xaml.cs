@@ -229,6 +229,8 @@ namespace StaffFolio
             decimal week = decimal.TryParse(_db.GetSetting("LeaveWorkWeek", unit == "hours" ? "40" : "5"),
                    System.Globalization.NumberStyles.Number,
                    System.Globalization.CultureInfo.InvariantCulture, out decimal w) && w > 0 ? w : 5;
+            // An amount in weeks of that working week.
+            string Aid(decimal amount) => Leave.Number(amount / week);
             // Rolling twelve months applies only when the setting equals the second period. Any
             // other stored value counts as the calendar year.
             bool rolling = _db.GetSetting("FmlaPeriod", Leave.FmlaPeriods[0]) == Leave.FmlaPeriods[1];
@@ -334,9 +336,9 @@ namespace StaffFolio
         {
             var docs = LegalDocuments.Read(LegalDocuments.DefaultFolder);
             if (LegalDocuments.IsAccepted(LicenseStore.Default, docs)) return true;
-            // Required is true here, so the window's result decides whether Staff Folio keeps
+            // toAccept is true here, so the window's result decides whether Staff Folio keeps
             // running. From the menu the documents are only shown.
-            var window = new AcceptanceWindow(docs, required: true) { Owner = this };
+            var window = new AcceptanceWindow(docs, toAccept: true) { Owner = this };
             window.ShowDialog();
             return window.Accepted;
         }

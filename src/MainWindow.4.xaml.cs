@@ -22,7 +22,7 @@ public partial class MainWindow : Window
     private string _pendingCategory = "New-hire form";
     private string _pendingTitle = "New-hire form";
 
-    private readonly List<(Control Control, Brush? Was, object Tag)> _flagged = new();
+    private readonly List<(Control Box, Brush? Colour, object Tip)> _flagged = new();
     private Agreement _agreement = new();
 
     public MainWindow()
@@ -360,7 +360,7 @@ public partial class MainWindow : Window
         // with a null password.
         if (_db.Key != null)
         {
-            var asking = new PasswordWindow(confirming: true, "Choose a password for this backup",
+            var asking = new PasswordWindow(choosing: true, "Choose a password for this backup",
                 "The backup is encrypted, like the records themselves. On this PC it can be restored without a password. " +
                 "To restore it on another PC, for example if this PC is lost or replaced, this password is needed.",
                 "Write the password down and keep it with the backup, but not on this PC. Staff Folio cannot show it or recover it later.") { Owner = this };
@@ -438,7 +438,7 @@ public partial class MainWindow : Window
             // LockOf reads the file, so its read errors are caught below.
             if (BackupService.LockOf(fileDialog.FileName) == BackupLock.Password)
             {
-                var asking = new PasswordWindow(confirming: false, "This backup needs its password",
+                var asking = new PasswordWindow(choosing: false, "This backup needs its password",
                     "This backup was not made by the users on this PC, so its backup password is needed to open it.", "") { Owner = this };
                 if (asking.ShowDialog() != true)
                     return;
