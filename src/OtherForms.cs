@@ -182,8 +182,9 @@ public static class OtherForms
         var entry = new LeaveEntry { EmployeeId = employeeId, Kind = LeaveEntry.Taken, Note = answers.Get("sf_note") };
 
         string type = answers.Get("sf_leave_type");
-        entry.LeaveType = CustomFields.MatchChoice(Leave.PaidTypes, type) ?? Leave.PaidTypes[0];
-        if (CustomFields.MatchChoice(Leave.PaidTypes, type) is null)
+        string? matched = CustomFields.MatchChoice(Leave.PaidTypes, type);
+        entry.LeaveType = matched ?? Leave.PaidTypes[0];
+        if (matched is null)
             issues.Add($"Type of leave: \"{type}\" is not one of {string.Join(", ", Leave.PaidTypes)}, so {entry.LeaveType} is shown.");
 
         string first = answers.Get("sf_first_day");
