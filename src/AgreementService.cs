@@ -89,19 +89,20 @@ public static class AgreementService
     /// <summary>Copy the chosen template into the company folder, replacing any previous one (#262.4).</summary>
     public static string StoreTemplate(Database db, string sourcePath)
     {
-        // Both fixed names and the previously recorded name are deleted. This stops an older .docx
-        // or .pdf from lingering beside the new template.
         string folder = Path.Combine(CompanyFolder(db), "templates");
         Directory.CreateDirectory(folder);
-        foreach (string ext in new[] { ".docx", ".pdf" })
-            Secure.Delete(Path.Combine(folder, "Agreement template" + ext));
-        string previous = db.GetCompany().TemplateFile;
-        if (previous.Length > 0) Secure.Delete(Path.Combine(folder, previous));
 
         // The stored name is fixed apart from a lowercased extension, so "Contract.DOCX" becomes
-        // "Agreement template.docx".
+        // "Agreement template.docx". It is stored first, so a failed import leaves the old template.
         string fileName = "Agreement template" + Path.GetExtension(sourcePath).ToLowerInvariant();
         Secure.Import(sourcePath, Path.Combine(folder, fileName), false);
+
+        // Then the other fixed name and the previously recorded name are deleted. This stops an
+        // older .docx or .pdf from lingering beside the new template.
+        foreach (string ext in new[] { ".docx", ".pdf" })
+            if ("Agreement template" + ext != fileName) Secure.Delete(Path.Combine(folder, "Agreement template" + ext));
+        string previous = db.GetCompany().TemplateFile;
+        if (previous.Length > 0 && !previous.Equals(fileName, StringComparison.OrdinalIgnoreCase)) Secure.Delete(Path.Combine(folder, previous));
         return fileName;
     }
 

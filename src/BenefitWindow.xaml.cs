@@ -14,7 +14,7 @@ namespace StaffFolio;
 /// there is no second form to keep in step with the first.</summary>
 public partial class BenefitWindow : Window
 {
-    private bool _ready;            // set once the window has been filled in - see the note in the constructor
+    private bool _ready;            // set once the window has been filled in and loaded - see the note in the constructor
     /// <summary>
     /// Set only when the user closes the category drop-down after the window is filled in. It is
     /// cleared when a name maps to a known category. While it is set, an unrecognised name leaves
@@ -62,11 +62,13 @@ public partial class BenefitWindow : Window
         NameBox.AddHandler(TextBox.TextChangedEvent,
             new TextChangedEventHandler((_, _) => CategoryFromName()));
         ShowCoverageLabel();
-        _ready = true;     // from here on the boxes above are real (see the note below)
 
         // A new benefit starts in its name; an existing one in its coverage.
         Loaded += (_, _) =>
         {
+            // The editable name box copies its text in when it is first laid out, just before
+            // this, so from here on the boxes above are real (see the note below).
+            _ready = true;
             (benefit.Id == 0 ? (UIElement)NameBox : CoverageBox).Focus();
         };
     }

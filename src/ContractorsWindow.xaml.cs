@@ -194,6 +194,10 @@ public partial class ContractorsWindow : Window
             return;
         }
 
+        // A save reloads the list and selects the saved contractor again, so the pick is put back.
+        _loading = true;
+        List.SelectedItem = (List.ItemsSource as List<Contractor>)?.FirstOrDefault(c => c.Id == picked.Id);
+        _loading = false;
         Show(picked);
     }
 
@@ -535,16 +539,17 @@ public partial class ContractorsWindow : Window
                 // A working copy under the document's stored name.
                 path = Secure.WorkingCopy(_db, path, doc.StoredName);
             }
+            // UseShellExecute must be true on .NET for a document path to open in its associated
+            // program.
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true });
         }
         catch (Exception ex) when (
-            ex is IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException)
+            ex is IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException
+            or System.ComponentModel.Win32Exception)
         {
             Tell("This document could not be opened:\n\n" + ex.Message);
             return;
         }
-        // UseShellExecute must be true on .NET for a document path to open in its associated
-        // program.
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true });
     }
 
     private void DocGrid_MouseDoubleClick(object sender, MouseButtonEventArgs e)

@@ -141,10 +141,10 @@ public partial class InjuryLogWindow : Window
             return;
         }
 
-        // Only an IOException is caught. The return keeps Explorer from opening after a failed
+        // Only file-access errors are caught. The return keeps Explorer from opening after a failed
         // save.
         try { XlsxWriter.Write(save.FileName, Injuries.YearLog(_all, Year, _company.Name)); }
-        catch (IOException) { Tell("The file could not be saved. If a file with this name is open in Excel, close it and try again."); return; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Tell("The file could not be saved. If a file with this name is open in Excel, close it and try again."); return; }
         // "/select," opens the folder with the new file highlighted.
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", $"/select,\"{save.FileName}\"") { UseShellExecute = true });
     }

@@ -37,8 +37,11 @@ public partial class LeaveSetupWindow : Window
         string unit = db.GetSetting(Leave.UnitSetting, Leave.Units[0]);
         UnitBox.ItemsSource = Leave.Units;
         UnitBox.SelectedItem = Leave.Units.Contains(unit) ? unit : Leave.Units[0];
-        // With no saved work week, the default follows the saved unit: 5 days or 40 hours.
-        WorkWeekBox.Text = db.GetSetting(Leave.WorkWeekSetting, DefaultWorkWeek(unit));
+        // With no saved work week, the default follows the saved unit: 5 days or 40 hours. The
+        // week is stored in the invariant format and shown in the user's own.
+        string week = db.GetSetting(Leave.WorkWeekSetting, DefaultWorkWeek(unit));
+        WorkWeekBox.Text = decimal.TryParse(week, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal saved)
+            ? saved.ToString(CultureInfo.CurrentCulture) : week;
 
         FmlaPeriodBox.ItemsSource = Leave.FmlaPeriods;
         string period = db.GetSetting(Leave.FmlaPeriodSetting, Leave.FmlaPeriods[0]);

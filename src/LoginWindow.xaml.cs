@@ -25,6 +25,8 @@ public partial class LoginWindow : Window
 	private readonly UserStore _store;
 	private readonly LogInHistory _history;
 	private int _wrong;
+	// Set once this window has made a new key; until the list holding it is saved, nobody logs in with it.
+	private bool _newKey;
 
 	/// <summary>One user's record and password.</summary>
 	/// <remarks>
@@ -76,6 +78,7 @@ public partial class LoginWindow : Window
 				// made and locked with this person's password, and the
 				// recovery code can be made.
 				key = Vault.NewKey();
+				_newKey = true;
 				Users.SetPassword(account, PasswordBox.Password, key);
 				if (account.Administrator)
 				{
@@ -113,7 +116,7 @@ public partial class LoginWindow : Window
 				// cannot be saved never reaches the history as one.
 				Users.Save(_store, _list);
 			}
-			catch (IOException) when (recoveryCode is null)
+			catch (IOException) when (!_newKey)
 			{
 				// A computer where people log in by turns may not let
 				// Staff Folio write the user list; that is not enough
@@ -122,8 +125,8 @@ public partial class LoginWindow : Window
 			catch (IOException ex)
 			{
 				// A first log in that could not be saved must not be
-				// logged in, because the recovery code it just made
-				// would be lost.
+				// logged in, because the new key and the recovery code
+				// it just made would be lost.
 				MessageBox.Show(this, ex.Message, "Staff Folio",
 					MessageBoxButton.OK, MessageBoxImage.Warning);
 				return;

@@ -228,7 +228,7 @@ namespace StaffFolio
             // FMLA is worked out in weeks of the company's working week.
             decimal week = decimal.TryParse(_db.GetSetting("LeaveWorkWeek", unit == "hours" ? "40" : "5"),
                    System.Globalization.NumberStyles.Number,
-                   System.Globalization.CultureInfo.InvariantCulture, out decimal w) && w > 0 ? w : 5;
+                   System.Globalization.CultureInfo.InvariantCulture, out decimal w) && w > 0 ? w : unit == "hours" ? 40 : 5;
             // An amount in weeks of that working week.
             string Aid(decimal amount) => Leave.Number(amount / week);
             // Rolling twelve months applies only when the setting equals the second period. Any
@@ -458,7 +458,7 @@ namespace StaffFolio
 
             string body = NewHirePackage.Body(_db.GetSetting("PackageMessage", ""), company, employee, files);
 
-            bool drafted;
+            bool drafted, noMailProgram = false;
             try
             {
                 drafted = EmailDraft.Open(new[] { employee.Email.Trim() }, NewHirePackage.Subject(company),
@@ -471,8 +471,10 @@ namespace StaffFolio
                 Tell($"Staff Folio could not open a mail program on this computer.\n\nThe package files are in the folder " +
                      $"that has just opened. Email them to:\n   {employee.Email.Trim()}");
                 // When no mail program could be opened, the package is still recorded as sent
-                // below. It was handed to the user through the opened folder.
+                // below. It was handed to the user through the opened folder, and the user has been
+                // told so.
                 drafted = false;
+                noMailProgram = true;
             }
 
             // Record that they have been offered out. "Sent by us" - we cannot see delivery.
@@ -480,7 +482,8 @@ namespace StaffFolio
             UpdateAgreementStatus();
 
             string count = files.Count == 1 ? "1 file" : $"{files.Count} files";
-            Tell(drafted
+            if (!noMailProgram)
+                Tell(drafted
                     ? $"An email to {person} is ready in Outlook with {count} attached.\n\nCheck it and press Send. " +
                       "Staff Folio itself sends nothing."
                     : $"An email to {person} has been started in your mail program, and a folder holding {count} has opened.\n\n" +

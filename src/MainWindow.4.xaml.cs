@@ -347,8 +347,9 @@ public partial class MainWindow : Window
             return;
         }
         // Both paths are made full and compared by prefix, ignoring case, so a relative path or a
-        // different letter case still matches the working data folder.
-        if (Path.GetFullPath(folder).StartsWith(Path.GetFullPath("C:\\StaffFolio\\data"), StringComparison.OrdinalIgnoreCase))
+        // different letter case still matches the working data folder. Each ends in a separator,
+        // so a sibling folder whose name only begins the same way does not match.
+        if ((Path.GetFullPath(folder).TrimEnd('\\') + "\\").StartsWith(Path.GetFullPath("C:\\StaffFolio\\data") + "\\", StringComparison.OrdinalIgnoreCase))
         {
             Tell("That folder is where Staff Folio keeps its working data. A backup kept there would be lost along with it.\n\n" +
                  "Please choose a different folder, ideally on a USB drive.");

@@ -92,7 +92,7 @@ public partial class PackageSetupWindow : Window
         if (source == null) return;
         // The old file is removed only after the new one is stored, so a failed copy leaves the
         // old entry in place.
-        if (Store(kind, "", source) && existing != null) NewHirePackage.Remove(_db, existing);
+        if (Store(kind, "", source) && existing != null) RemoveReplaced(existing);
         LoadFiles();
     }
 
@@ -108,10 +108,17 @@ public partial class PackageSetupWindow : Window
 
         var source = ChooseFile("Choose the job description for " + position);
         if (source == null) return;
-        if (Store("Job description", position, source) && existing != null) NewHirePackage.Remove(_db, existing);
+        if (Store("Job description", position, source) && existing != null) RemoveReplaced(existing);
         // This clears the box after any chosen file, even if storing it failed.
         PositionBox.Text = "";
         LoadFiles();
+    }
+
+    // The new file is already stored, so an old one that is open elsewhere stays listed beside it.
+    private void RemoveReplaced(PackageFile existing)
+    {
+        try { NewHirePackage.Remove(_db, existing); }
+        catch (System.IO.IOException) { Tell("The new file was added, but the old one is open in another program. Close it, then remove the old file from the list."); }
     }
 
     private PackageFile? Selected(object sender)

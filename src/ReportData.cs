@@ -47,7 +47,7 @@ public class ReportData
             WorkWeek = decimal.TryParse(db.GetSetting("LeaveWorkWeek",
                 unit == "hours" ? "40" : "5"), System.Globalization.NumberStyles.Number,
                 System.Globalization.CultureInfo.InvariantCulture, out decimal w) && w > 0
-                ? w : 5m,
+                ? w : unit == "hours" ? 40m : 5m,
             FmlaRolling = db.GetSetting("FmlaPeriod", Leave.FmlaPeriods[0])
                 == Leave.FmlaPeriods[1],
             HoursHistory = db.GetAllHoursHistory(),

@@ -345,7 +345,7 @@ public partial class ReportsWindow : Window
         {
             XlsxWriter.Write(save.FileName, _report);
         }
-        catch (IOException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             Tell("The file could not be saved. If a file with this name is open in Excel, close it and try again.");
             return;

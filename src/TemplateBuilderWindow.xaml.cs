@@ -82,15 +82,16 @@ public partial class TemplateBuilderWindow : Window
             return;
         }
 
-        // If reading throws, the previous document's paragraphs stay as they were.
-        try { _paragraphs = WordTemplate.ReadParagraphs(dialog.FileName); }
+        // If reading throws or finds no wording, the previous document's paragraphs stay as they were.
+        List<string> paragraphs;
+        try { paragraphs = WordTemplate.ReadParagraphs(dialog.FileName); }
         catch (Exception error)
         {
             Tell("That file could not be read:\n\n" + error.Message +
                  "\n\nIf it is open in Word, close it and try again.");
             return;
         }
-        if (_paragraphs.Count == 0)
+        if (paragraphs.Count == 0)
         {
             Tell("No wording was found in that file.\n\n" +
                  "If it was converted from a scan, the pages may still be pictures. Convert it again " +
@@ -98,6 +99,7 @@ public partial class TemplateBuilderWindow : Window
             return;
         }
 
+        _paragraphs = paragraphs;
         _sourcePath = dialog.FileName;
         FileText.Text = Path.GetFileName(dialog.FileName);
         PreviewBox.Text = string.Join("\r\n\r\n", _paragraphs);

@@ -378,16 +378,18 @@ public static class Vault
 	private static bool IsSealed(HrRecord r) => new[] { r.Title, r.Category, r.Person, r.Reference, r.Detail }
 		.All(t => t.Length == 0 || IsSealedText(t));
 	/// <summary>
-	/// A document counts as sealed only when its file is locked as well.
+	/// A document counts as sealed only when its file is locked as well, or there is no file on
+	/// disk to lock.
 	/// </summary>
-	private static bool IsSealed(EmployeeDocument d) => IsLockedPath(d.StoredPath)
+	private static bool IsSealed(Database db, EmployeeDocument d) =>
+		(IsLockedPath(d.StoredPath) || !Secure.Exists(DocumentStore.FullPath(db, d.StoredPath)))
 		&& new[] { d.Title, d.OriginalName, d.Note }.All(t => t.Length == 0 || IsSealedText(t));
 
 	private static IEnumerable<string> ContractorFiles(Database db) =>
 		db.GetAllContractorDocuments().Select(d => Contractors.FullPath(db, d)).Where(Secure.Exists);
 
 	public static bool NeedsEncrypting(Database db) =>
-		db.GetDocumentsInSection("Confidential").Any(d => !IsSealed(d))
+		db.GetDocumentsInSection("Confidential").Any(d => !IsSealed(db, d))
 		|| db.GetAllRecords(new[] { "Discipline" }).Any(r => !IsSealed(r))
 		|| db.GetInjuries().Any(x => !IsSealed(x))
 		|| ContractorFiles(db).Any(f => !IsSealedFile(f));
@@ -397,7 +399,7 @@ public static class Vault
 	public static int EncryptAll(Database db, byte[] key)
 	{
 		int count = 0;
-		foreach (var d in db.GetDocumentsInSection("Confidential").Where(d => !IsSealed(d)))
+		foreach (var d in db.GetDocumentsInSection("Confidential").Where(d => !IsSealed(db, d)))
 		{
 			string? removable = SealDocument(db, key, d);
 			// Each item is saved before its plain file is deleted, so a failure partway leaves

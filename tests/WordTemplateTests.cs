@@ -36,6 +36,19 @@ public class WordTemplateTests
     }
 
     [Fact]
+    public void TemplateThatCannotBeReadLeavesTheOldOne()
+    {
+        using var folder = new TestFolder();
+        var db = new Database(folder.File("stafffolio.db"));
+        db.SaveCompany(new Company { Name = "Acme" });
+        db.SetTemplateFile(AgreementService.StoreTemplate(db, Docx(folder, "first.docx", ["Dear {Employee Name},"])));
+
+        Assert.Throws<FileNotFoundException>(() => AgreementService.StoreTemplate(db, folder.File("missing.docx")));
+
+        Assert.Equal(["Dear {Employee Name},"], WordTemplate.ReadParagraphs(AgreementService.TemplatePath(db, db.GetCompany().TemplateFile)));
+    }
+
+    [Fact]
     public void OldAgreementBecomesATemplate()
     {
         using var folder = new TestFolder();
