@@ -548,7 +548,6 @@ public partial class ContractorsWindow : Window
             or System.ComponentModel.Win32Exception)
         {
             Tell("This document could not be opened:\n\n" + ex.Message);
-            return;
         }
     }
 
