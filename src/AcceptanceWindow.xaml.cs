@@ -7,7 +7,7 @@ using System.Windows.Media;
 namespace StaffFolio;
 
 /// <summary>
-/// Staff Folio's license agreement and privacy policy (#312-314). Shown
+/// Staff Folio's license agreement and privacy policy. Shown
 /// once, before the app is used, and again for reading.
 /// </summary>
 public partial class AcceptanceWindow : Window

@@ -8,7 +8,7 @@ using Path = System.IO.Path;
 
 namespace StaffFolio;
 
-/// <summary>Builds employment agreements (#215, #262): merge tags, the stored template, and the outbox.</summary>
+/// <summary>Builds employment agreements: merge tags, the stored template, and the outbox.</summary>
 public static class AgreementService
 {
     /// <summary>Merge tags the template can contain, for the "you can use" list.</summary>
@@ -86,7 +86,7 @@ public static class AgreementService
     public static string TemplatePath(Database db, string templateFile) =>
         Path.Combine(CompanyFolder(db), "templates", templateFile);
 
-    /// <summary>Copy the chosen template into the company folder, replacing any previous one (#262.4).</summary>
+    /// <summary>Copy the chosen template into the company folder, replacing any previous one.</summary>
     public static string StoreTemplate(Database db, string sourcePath)
     {
         string folder = Path.Combine(CompanyFolder(db), "templates");
@@ -106,7 +106,7 @@ public static class AgreementService
         return fileName;
     }
 
-    /// <summary>The outbox folder for this employee, emptied so only the latest agreement is there (#264).</summary>
+    /// <summary>The outbox folder for this employee, emptied so only the latest agreement is there.</summary>
     public static string OutboxFolder(Database db, Employee emp)
     {
         // Characters not allowed in file names are dropped. Smith, Ann with Id 42 gives the folder

@@ -31,7 +31,7 @@ public partial class PackageSetupWindow : Window
         PositionBox.ItemsSource = _positions;
         // An empty setting means the default message. Save stores "" when the text matches the
         // default, so an unedited message keeps following the company details.
-        MessageBox1.Text = string.IsNullOrEmpty(db.GetSetting("PackageMessage")) ? NewHirePackage.DefaultMessage(company) : db.GetSetting("PackageMessage");
+        MessageTextBox.Text = string.IsNullOrEmpty(db.GetSetting("PackageMessage")) ? NewHirePackage.DefaultMessage(company) : db.GetSetting("PackageMessage");
         LoadFiles();
     }
 
@@ -160,7 +160,7 @@ public partial class PackageSetupWindow : Window
     private void Review_Click(object sender, RoutedEventArgs e)
     {
         // Review shows the message as typed, not the saved setting.
-        new PackagePreviewWindow(_company, MessageBox1.Text, _db.GetPackageFiles()) { Owner = this }.ShowDialog();
+        new PackagePreviewWindow(_company, MessageTextBox.Text, _db.GetPackageFiles()) { Owner = this }.ShowDialog();
     }
 
     private void Open_Click(object sender, RoutedEventArgs e)
@@ -203,7 +203,7 @@ public partial class PackageSetupWindow : Window
 
     private void Save_Click(object sender, RoutedEventArgs e)
     {
-        var message = MessageBox1.Text.Trim();
+        var message = MessageTextBox.Text.Trim();
         _db.SetSetting("PackageMessage", message == NewHirePackage.DefaultMessage(_company) ? "" : message);
         DialogResult = true;
     }

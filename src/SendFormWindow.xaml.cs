@@ -21,8 +21,8 @@ public partial class SendFormWindow : Window
         {
             // The text box holds whatever the program would have written as the default, so
             // the question of whether to keep it is answered by comparing.
-            return MessageBox1.Text.Trim() == IncomingForms.DefaultMessage(_company)
-                ? "" : MessageBox1.Text.Trim();
+            return MessageTextBox.Text.Trim() == IncomingForms.DefaultMessage(_company)
+                ? "" : MessageTextBox.Text.Trim();
         }
     }
 
@@ -31,7 +31,7 @@ public partial class SendFormWindow : Window
         InitializeComponent();
         _company = company;
         // A saved message made only of spaces counts as none.
-        MessageBox1.Text = savedMessage.Trim().Length > 0 ? savedMessage : IncomingForms.DefaultMessage(company);
+        MessageTextBox.Text = savedMessage.Trim().Length > 0 ? savedMessage : IncomingForms.DefaultMessage(company);
 
         ReturnText.Text = company.HrEmail.Trim().Length > 0
             ? "•  The form tells the new hire to email it back to " + company.HrEmail.Trim() +
@@ -43,7 +43,7 @@ public partial class SendFormWindow : Window
 
     public string FirstName => FirstBox.Text.Trim();
     public string Email => EmailBox.Text.Trim();
-    public string Message => MessageBox1.Text.Trim();
+    public string Message => MessageTextBox.Text.Trim();
 
     private void Open_Click(object sender, RoutedEventArgs e)
     {

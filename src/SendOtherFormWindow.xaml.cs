@@ -11,7 +11,7 @@ namespace StaffFolio;
 /// Asks which other form goes to which employee. A message is kept per kind of form, for the
 /// same reason the onboarding message is kept: so it is not retyped every time.
 /// </summary>
-public partial class SendOtherFormWindow : Window, System.Windows.Markup.IComponentConnector
+public partial class SendOtherFormWindow : Window
 {
 	/// <summary>
 	/// Each message as it stands being written, by the kind of form it is for.
@@ -37,7 +37,7 @@ public partial class SendOtherFormWindow : Window, System.Windows.Markup.ICompon
 
 	public string Email => EmailBox.Text.Trim();
 
-	public string Message => MessageBox1.Text.Trim();
+	public string Message => MessageTextBox.Text.Trim();
 
 	/// <summary>
 	/// The message in the form in which it is saved: nothing when the
@@ -84,12 +84,12 @@ public partial class SendOtherFormWindow : Window, System.Windows.Markup.ICompon
 		if (!(FormBox.SelectedItem is string kind)) return;
 
 		// The raw text is kept, untrimmed, as it stood in the box.
-		if (_shownKind != null) _typed[_shownKind] = MessageBox1.Text;
+		if (_shownKind != null) _typed[_shownKind] = MessageTextBox.Text;
 
 		_shownKind = kind;
 		string saved = _savedMessage(kind);
 		// The order is: text typed in this window, then the saved message, then the default.
-		MessageBox1.Text = _typed.TryGetValue(kind, out string typed)
+		MessageTextBox.Text = _typed.TryGetValue(kind, out string typed)
 			? typed
 			: saved.Trim().Length > 0 ? saved : OtherForms.DefaultMessage(kind, _company);
 	}
@@ -112,7 +112,7 @@ public partial class SendOtherFormWindow : Window, System.Windows.Markup.ICompon
 			return;
 		}
 
-		if (Message.Length == 0) { Tell("Please type the message."); MessageBox1.Focus(); return; }
+		if (Message.Length == 0) { Tell("Please type the message."); MessageTextBox.Focus(); return; }
 
 		DialogResult = true;
 	}
