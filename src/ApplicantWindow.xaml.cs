@@ -31,7 +31,7 @@ public partial class ApplicantWindow : Window
 
         // Hired is offered only to an applicant already Hired, so the stage is set only through
         // Hire, which also makes the employee file.
-        StageBox.ItemsSource = Applicants.Stages.Where(s => s != "Hired" || applicant.Stage == "Hired").ToList();
+        StageBox.ItemsSource = Applicants.Stages.Where(s => s != Applicants.Hired || applicant.Stage == Applicants.Hired).ToList();
         // A stage not in the list falls back to the first stage.
         StageBox.SelectedItem = Applicants.Stages.Contains(applicant.Stage) ? applicant.Stage : Applicants.Stages[0];
 

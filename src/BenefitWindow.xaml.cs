@@ -140,7 +140,7 @@ public partial class BenefitWindow : Window
             // 168 is 24 × 7, the hours in a week. Zero is refused, and an empty box means there is
             // no threshold.
             if (!(decimal.TryParse(MinHoursBox.Text.Trim(), NumberStyles.Number, CultureInfo.CurrentCulture, out decimal h)
-                  && h > 0 && h <= 168))
+                  && h > 0 && h <= PartTime.MostHoursInAWeek))
             {
                 Tell("Please enter the fewest hours a week as a number, for example 30, or leave it empty.");
                 MinHoursBox.Focus();

@@ -251,7 +251,7 @@ public static class BenefitsImport
             {
                 var hours = ImportFields.ParseAmount(minHours);
                 // A week has 168 hours, and 0 is not accepted.
-                if (hours != null && hours > 0 && hours <= 168)
+                if (hours != null && hours > 0 && hours <= PartTime.MostHoursInAWeek)
                 {
                     benefit.MinHours = hours;
                 }

@@ -62,14 +62,14 @@ public partial class CustomFieldsWindow : Window
     {
         if (Selected() is not CustomField f) return;
         int used = _db.CountCustomValues(f.Id);
-        string the = used switch
+        string entries = used switch
         {
             0 => "No employee has anything entered in it.",
             1 => "1 employee has something entered in it. That entry will be deleted too.",
             _ => $"{used} employees have something entered in it. Those entries will be deleted too."
         };
         // No is the default button, so pressing Enter does not delete the field.
-        if (MessageBox.Show(this, $"Delete the field \"{f.Name}\"?\n\n{the}\n\nThis cannot be undone.",
+        if (MessageBox.Show(this, $"Delete the field \"{f.Name}\"?\n\n{entries}\n\nThis cannot be undone.",
                 "Staff Folio", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes) return;
         _db.DeleteCustomField(f.Id);
         Reload(0);

@@ -165,7 +165,7 @@ public static class EmployeeImport
             {
                 var hours = ImportFields.ParseAmount(hoursText);
                 // A week has 168 hours, and 0 is not accepted.
-                if (hours != null && hours > 0 && hours <= 168)
+                if (hours != null && hours > 0 && hours <= PartTime.MostHoursInAWeek)
                 {
                     employee.HoursPerWeek = hours;
                 }

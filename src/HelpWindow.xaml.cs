@@ -57,7 +57,7 @@ public partial class HelpWindow : Window
             .ToList();
         ListTitle.Text = "Found";
         SearchHint.Text = found.Count == 0 ? "Nothing found. Try one word, or a shorter word. Click Clear to see the contents again."
-                        : found.Count >= 60 ? $"The first {60} places are shown. Add a word to narrow it down."
+                        : found.Count >= ManualSearch.MostHits ? $"The first {ManualSearch.MostHits} places are shown. Add a word to narrow it down."
                         : found.Count == 1 ? "Found in 1 place. Click it to go there."
                         : $"Found in {found.Count} places. Click one to go there.";
     }

@@ -38,7 +38,7 @@ public partial class HoursChangeWindow : Window
         {
             // The current culture decides the decimal mark, so "37,5" is accepted where a comma is
             // used. Allowed range is above 0 up to 168 (24 × 7).
-            if (!decimal.TryParse(hoursText, NumberStyles.Number, CultureInfo.CurrentCulture, out var parsed) || parsed <= 0 || parsed > 168)
+            if (!decimal.TryParse(hoursText, NumberStyles.Number, CultureInfo.CurrentCulture, out var parsed) || parsed <= 0 || parsed > PartTime.MostHoursInAWeek)
             {
                 Tell("Please enter the hours a week as a number, for example 20 or 37.5, or leave it empty.");
                 HoursBox.Focus();

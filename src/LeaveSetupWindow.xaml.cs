@@ -146,7 +146,7 @@ public partial class LeaveSetupWindow : Window
         decimal fullTime = 0;
         if (_employee is null
             && (!decimal.TryParse(FullTimeHoursBox.Text.Trim(), NumberStyles.Number,
-                    CultureInfo.CurrentCulture, out fullTime) || fullTime <= 0 || fullTime > 168))
+                    CultureInfo.CurrentCulture, out fullTime) || fullTime <= 0 || fullTime > PartTime.MostHoursInAWeek))
         {
             Tell("Please enter the full-time week as a number of hours, for example 40.");
             FullTimeHoursBox.Focus();
@@ -203,8 +203,8 @@ public partial class LeaveSetupWindow : Window
             // decimal separator.
             _db.SetSetting(Leave.WorkWeekSetting, workWeek.ToString(CultureInfo.InvariantCulture));
             _db.SetSetting(Leave.FmlaPeriodSetting, (string)FmlaPeriodBox.SelectedItem!);
-            _db.SetSetting("FullTimeHours", fullTime.ToString(CultureInfo.InvariantCulture));
-            _db.SetSetting("LeaveProRata",
+            _db.SetSetting(PartTime.FullTimeHoursSetting, fullTime.ToString(CultureInfo.InvariantCulture));
+            _db.SetSetting(PartTime.ProRataSetting,
                 ProRataBox.IsChecked == true ? "Yes" : "No");
         }
         DialogResult = true;

@@ -370,7 +370,7 @@ namespace StaffFolio
         {
             if (_db == null) return;
             if (SetupChecklist.AllFinished(ChecklistLines())) return;
-            if (_db.GetSetting("SetupChecklist.DoNotShow", "") == "Yes") return;
+            if (_db.GetSetting(SetupChecklist.DoNotShowSetting, "") == "Yes") return;
             ShowSetupChecklist();
         }
 
@@ -393,12 +393,12 @@ namespace StaffFolio
                 var db = _db;
                 var w = new SetupChecklistWindow(ChecklistLines,
                     (key, notNeeded) => db.SetSetting(SetupChecklist.SettingName(key),
-                        notNeeded ? "Not needed" : ""), db.GetSetting("SetupChecklist.DoNotShow", "") == "Yes")
+                        notNeeded ? SetupChecklist.NotNeededMark : ""), db.GetSetting(SetupChecklist.DoNotShowSetting, "") == "Yes")
                 { Owner = this };
                 w.ShowDialog();
                 // The choice is written on every close, including "No", so unticking the box turns
                 // the checklist back on.
-                db.SetSetting("SetupChecklist.DoNotShow", w.DoNotShow ? "Yes" : "No");
+                db.SetSetting(SetupChecklist.DoNotShowSetting, w.DoNotShow ? "Yes" : "No");
                 // No job was picked, meaning the window was just closed.
                 if (w.OpenKey == null) break;
                 OpenChecklistJob(w.OpenKey);

@@ -486,11 +486,11 @@ namespace StaffFolio
             // afterwards because the action may clear the reminder.
             switch (reminder.Target)
             {
-                case "Backup":
+                case Reminders.ToBackup:
                     Backup_Click(this, new RoutedEventArgs());
                     LoadReminders();
                     return;
-                case "Contractors":
+                case Reminders.ToContractors:
                     Contractors_Click(this, new RoutedEventArgs());
                     LoadReminders();
                     return;
@@ -505,17 +505,17 @@ namespace StaffFolio
 
             switch (reminder.Target)
             {
-                case "Onboarding":
+                case Reminders.ToOnboarding:
                     Tabs.SelectedItem = OnboardingTab;
                     break;
-                case "Documents":
+                case Reminders.ToDocuments:
                     Tabs.SelectedItem = DocumentsTab;
                     break;
-                case "Training":
+                case Reminders.ToTraining:
                     Tabs.SelectedItem = RecordsTab;
                     RecordTabs!.SelectedIndex = 1;
                     break;
-                case "Reviews":
+                case Reminders.ToReviews:
                     Tabs.SelectedItem = RecordsTab;
                     RecordTabs!.SelectedIndex = 0;
                     break;

@@ -78,11 +78,11 @@ namespace StaffFolio
                 }
             }
 
-            var dialog = new SendFormWindow(_company, _db.GetSetting("NewHireFormMessage", "")) { Owner = this };
+            var dialog = new SendFormWindow(_company, _db.GetSetting(IncomingForms.MessageSetting, "")) { Owner = this };
             if (dialog.ShowDialog() != true) return;
             // The message is saved as soon as the dialog is confirmed, so it is kept even if the
             // form cannot be prepared below.
-            _db.SetSetting("NewHireFormMessage", dialog.MessageToKeep);
+            _db.SetSetting(IncomingForms.MessageSetting, dialog.MessageToKeep);
 
             string folder;
             string file;
@@ -132,7 +132,7 @@ namespace StaffFolio
 
         /// <summary>How this company measures leave, with the first unit as the fallback.</summary>
         private string LeaveUnit =>
-            _db.GetSetting("LeaveUnit", Leave.Units[0]);
+            _db.GetSetting(Leave.UnitSetting, Leave.Units[0]);
 
         private void LeaveSetup_Click(object sender, RoutedEventArgs e)
         {
@@ -226,14 +226,14 @@ namespace StaffFolio
                             + $"({Leave.Number(_current.HoursPerWeek ?? 0)} of {Leave.Number(full)} hours a week)." : "");
 
             // FMLA is worked out in weeks of the company's working week.
-            decimal week = decimal.TryParse(_db.GetSetting("LeaveWorkWeek", unit == "hours" ? "40" : "5"),
+            decimal week = decimal.TryParse(_db.GetSetting(Leave.WorkWeekSetting, unit == "hours" ? "40" : "5"),
                    System.Globalization.NumberStyles.Number,
                    System.Globalization.CultureInfo.InvariantCulture, out decimal w) && w > 0 ? w : unit == "hours" ? 40 : 5;
             // An amount in weeks of that working week.
             string Aid(decimal amount) => Leave.Number(amount / week);
             // Rolling twelve months applies only when the setting equals the second period. Any
             // other stored value counts as the calendar year.
-            bool rolling = _db.GetSetting("FmlaPeriod", Leave.FmlaPeriods[0]) == Leave.FmlaPeriods[1];
+            bool rolling = _db.GetSetting(Leave.FmlaPeriodSetting, Leave.FmlaPeriods[0]) == Leave.FmlaPeriods[1];
             var f = Leave.FmlaFor(_leaveEntries, year, today, week, rolling);
             FmlaText.Text = $"{(rolling ? "The 12 months before today" : $"Calendar year {year}")}:  " +
                 $"entitlement 12 weeks ({Leave.Number(f.Entitlement)} {unit}).  " +
@@ -456,7 +456,7 @@ namespace StaffFolio
             }
             catch (Exception ex) { Tell("The files for the email could not be prepared:\n\n" + ex.Message); return; }
 
-            string body = NewHirePackage.Body(_db.GetSetting("PackageMessage", ""), company, employee, files);
+            string body = NewHirePackage.Body(_db.GetSetting(NewHirePackage.MessageSetting, ""), company, employee, files);
 
             bool drafted, noMailProgram = false;
             try
@@ -501,7 +501,7 @@ namespace StaffFolio
             // culture, "37,5" reads as 37.5.
             if (decimal.TryParse(text, System.Globalization.NumberStyles.Number,
                     System.Globalization.CultureInfo.CurrentCulture, out decimal value) &&
-                value > 0 && value <= 168)
+                value > 0 && value <= PartTime.MostHoursInAWeek)
             { hours = value; return true; }
             return false;
         }

@@ -349,7 +349,7 @@ public partial class MainWindow : Window
         // Both paths are made full and compared by prefix, ignoring case, so a relative path or a
         // different letter case still matches the working data folder. Each ends in a separator,
         // so a sibling folder whose name only begins the same way does not match.
-        if ((Path.GetFullPath(folder).TrimEnd('\\') + "\\").StartsWith(Path.GetFullPath("C:\\StaffFolio\\data") + "\\", StringComparison.OrdinalIgnoreCase))
+        if ((Path.GetFullPath(folder).TrimEnd('\\') + "\\").StartsWith(Path.GetFullPath(AppPaths.DataRoot) + "\\", StringComparison.OrdinalIgnoreCase))
         {
             Tell("That folder is where Staff Folio keeps its working data. A backup kept there would be lost along with it.\n\n" +
                  "Please choose a different folder, ideally on a USB drive.");
@@ -544,9 +544,7 @@ public partial class MainWindow : Window
             LogInHistory.Note(_history, first.User.Name, "User added", first.User.Name + " (" + first.User.Role + "), the first user on this PC");
             LogInHistory.Note(_history, first.User.Name, "New recovery code made", "");
             LogInHistory.Note(_history, first.User.Name, "Logged in", "");
-            var shown = new RecoveryCodeWindow(recovery,
-                "If an administrator forgets their password, this code is the only way to set a new one and get back into Staff Folio. " +
-                "Give it only to the people allowed to do that, such as the owner and the HR manager, and keep it away from this computer.")
+            var shown = new RecoveryCodeWindow(recovery, RecoveryCodeWindow.ForLogIn)
             {
                 Owner = tie
             };

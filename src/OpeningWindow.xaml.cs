@@ -18,7 +18,7 @@ public partial class OpeningWindow : Window {
         DepartmentBox.Text = opening.Department;
         StatusBox.ItemsSource = Applicants.OpeningStatuses;
         // A status that is not in the list shows as "Open".
-        StatusBox.SelectedItem = Applicants.OpeningStatuses.Contains(opening.Status) ? opening.Status : "Open";
+        StatusBox.SelectedItem = Applicants.OpeningStatuses.Contains(opening.Status) ? opening.Status : Applicants.Open;
         OpenedBox.SelectedDate = opening.DateOpened;
         ClosedBox.SelectedDate = opening.DateClosed;
         NoteBox.Text = opening.Note;
@@ -34,7 +34,7 @@ public partial class OpeningWindow : Window {
         // A typed value that is not among the suggestions is kept as typed.
         Opening.Title = TitleBox.Text.Trim();
         Opening.Department = DepartmentBox.Text.Trim();
-        Opening.Status = StatusBox.SelectedItem as string ?? "Open";
+        Opening.Status = StatusBox.SelectedItem as string ?? Applicants.Open;
         Opening.DateOpened = OpenedBox.SelectedDate;
         Opening.DateClosed = ClosedBox.SelectedDate;
         Opening.Note = NoteBox.Text.Trim();

@@ -31,7 +31,7 @@ public partial class PackageSetupWindow : Window
         PositionBox.ItemsSource = _positions;
         // An empty setting means the default message. Save stores "" when the text matches the
         // default, so an unedited message keeps following the company details.
-        MessageTextBox.Text = string.IsNullOrEmpty(db.GetSetting("PackageMessage")) ? NewHirePackage.DefaultMessage(company) : db.GetSetting("PackageMessage");
+        MessageTextBox.Text = string.IsNullOrEmpty(db.GetSetting(NewHirePackage.MessageSetting)) ? NewHirePackage.DefaultMessage(company) : db.GetSetting(NewHirePackage.MessageSetting);
         LoadFiles();
     }
 
@@ -204,7 +204,7 @@ public partial class PackageSetupWindow : Window
     private void Save_Click(object sender, RoutedEventArgs e)
     {
         var message = MessageTextBox.Text.Trim();
-        _db.SetSetting("PackageMessage", message == NewHirePackage.DefaultMessage(_company) ? "" : message);
+        _db.SetSetting(NewHirePackage.MessageSetting, message == NewHirePackage.DefaultMessage(_company) ? "" : message);
         DialogResult = true;
     }
 

@@ -26,7 +26,7 @@ public partial class PasswordWindow : Window
         this.WarningText.Visibility = warning.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
         this.RepeatPanel.Visibility = choosing ? Visibility.Visible : Visibility.Collapsed;
         this.FirstLabel.Text = choosing
-            ? $"Backup password (at least {8} characters) *"
+            ? $"Backup password (at least {BackupService.MinimumPasswordLength} characters) *"
             : "Backup password *";
         // Focus is set once the window has loaded, when the box can take it.
         this.Loaded += (_, _) => this.FirstBox.Focus();
@@ -62,9 +62,9 @@ public partial class PasswordWindow : Window
         if (_choosing)
         {
             // The length counts UTF-16 characters, so some single symbols count as two.
-            if (first.Length < 8)
+            if (first.Length < BackupService.MinimumPasswordLength)
             {
-                this.Tell($"A backup password needs at least {8} characters.");
+                this.Tell($"A backup password needs at least {BackupService.MinimumPasswordLength} characters.");
                 this.FocusFirst();
                 return;
             }

@@ -48,9 +48,9 @@ public partial class ReminderSetupWindow : Window
         {
             // Stops at the first bad field, so nothing is saved. Each box must hold a whole number
             // from 0 to 366 after trimming; empty text fails the parse.
-            if (!int.TryParse(box.Text.Trim(), out int days) || days < 0 || days > 366)
+            if (!int.TryParse(box.Text.Trim(), out int days) || days < 0 || days > Reminders.MostDays)
             {
-                MessageBox.Show(this, $"Please enter the days as a whole number from 0 to {366}.",
+                MessageBox.Show(this, $"Please enter the days as a whole number from 0 to {Reminders.MostDays}.",
                     "Staff Folio", MessageBoxButton.OK, MessageBoxImage.Information);
                 box.Focus();
                 return;

@@ -93,7 +93,7 @@ public static class Reminders
 
         if (backupDue && settings.Shows(Backup)) reminders.Add(new Reminder
         {
-            Kind = Backup, Who = "This company", Target = "Backup",
+            Kind = Backup, Who = "This company", Target = ToBackup,
             When = lastBackup,
             What = lastBackup is null ? "This company has never been backed up." : "The month-end backup has not been made. Last backup shown.",
         });
@@ -104,7 +104,7 @@ public static class Reminders
             var limit = today.AddDays(settings.ExpiringDays);
             // There is no lower bound, so training that expired long ago keeps appearing. The
             // window uses the same ExpiringDays as contracts.
-            foreach (var record in data.Records.Where(x => x.Kind == ToTraining && x.Date2 is { } to && to <= limit))
+            foreach (var record in data.Records.Where(x => x.Kind == HrRecord.Training && x.Date2 is { } to && to <= limit))
             {
                 if (people.TryGetValue(record.EmployeeId, out var person))
                     reminders.Add(new Reminder
@@ -120,7 +120,7 @@ public static class Reminders
         {
             var limit = today.AddDays(settings.ReviewDays);
             // Reviews with no date are left out, because they cannot be placed as newest.
-            foreach (var review in data.Records.Where(x => x.Kind == "Review" && x.Date is not null)
+            foreach (var review in data.Records.Where(x => x.Kind == HrRecord.Review && x.Date is not null)
                 .GroupBy(x => x.EmployeeId))
             {
                 // Only the newest review's next date counts. If that review leaves it empty, there
@@ -160,13 +160,13 @@ public static class Reminders
             {
                 // A person with any checklist rows is judged only by those rows. The standard list
                 // applies only when there are none.
-                var left1 = lists.Contains(person.Id)
+                var unfinished = lists.Contains(person.Id)
                     ? lists[person.Id].Where(c => c.DateCompleted is null).Select(c => c.Name).ToList()
                     : Choices.StandardChecklist.ToList();
-                if (left1.Count > 0) reminders.Add(new Reminder
+                if (unfinished.Count > 0) reminders.Add(new Reminder
                 {
                     Kind = Onboarding, Who = Name(person), EmployeeId = person.Id, Target = ToOnboarding,
-                    What = "Not yet completed: " + string.Join(", ", left1),
+                    What = "Not yet completed: " + string.Join(", ", unfinished),
                 });
             }
         }

@@ -18,7 +18,7 @@ public class ReportData
     public string LeaveUnit { get; set; } = Leave.Units[0];
     public decimal WorkWeek { get; set; } = 5;
     public List<HoursChange> HoursHistory { get; set; } = new();
-    public decimal FullTimeHours { get; set; } = 40;
+    public decimal FullTimeHours { get; set; } = PartTime.DefaultFullTimeHours;
     public List<CustomField> CustomFields { get; set; } = new();
     public List<AttendanceEntry> Attendance { get; set; } = new();
     public Dictionary<long, Dictionary<long, string>> CustomValues { get; set; } = new();
@@ -26,10 +26,10 @@ public class ReportData
     public static ReportData Load(Database db)
     {
         // Read first because the WorkWeek default depends on whether the unit is hours.
-        string unit = db.GetSetting("LeaveUnit", Leave.Units[0]);
+        string unit = db.GetSetting(Leave.UnitSetting, Leave.Units[0]);
         // Every list is read once here. Changes made to the database afterwards don't show until
         // the data is loaded again.
-        var data = new ReportData
+        return new ReportData
         {
             Employees = db.GetEmployees(),
             CustomFields = db.GetCustomFields(),
@@ -38,23 +38,22 @@ public class ReportData
             LeaveEntries = db.GetAllLeaveEntries(),
             LeavePlans = db.GetAllLeavePlans(),
             SeparationDates = db.GetAllSeparationDates(),
-            Records = db.GetAllRecords(new[] { "Training", "Review" }),
+            Records = db.GetAllRecords(new[] { HrRecord.Training, HrRecord.Review }),
             Benefits = db.GetAllEmployeeBenefits(),
             Checklist = db.GetAllChecklistItems(),
             Contractors = db.GetContractors(),
             ContractorItems = db.GetAllContractorItems(),
             LeaveUnit = unit,
-            WorkWeek = decimal.TryParse(db.GetSetting("LeaveWorkWeek",
+            WorkWeek = decimal.TryParse(db.GetSetting(Leave.WorkWeekSetting,
                 unit == "hours" ? "40" : "5"), System.Globalization.NumberStyles.Number,
                 System.Globalization.CultureInfo.InvariantCulture, out decimal w) && w > 0
                 ? w : unit == "hours" ? 40m : 5m,
-            FmlaRolling = db.GetSetting("FmlaPeriod", Leave.FmlaPeriods[0])
+            FmlaRolling = db.GetSetting(Leave.FmlaPeriodSetting, Leave.FmlaPeriods[0])
                 == Leave.FmlaPeriods[1],
             HoursHistory = db.GetAllHoursHistory(),
             FullTimeHours = PartTime.FullTimeHours(db),
             LeaveProRata = PartTime.ProRata(db)   // whether leave is scaled by a part-timer's hours
         };
-        return data;
     }
 
     /// <summary>

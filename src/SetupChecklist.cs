@@ -93,7 +93,7 @@ public static class SetupChecklist
         var found = new HashSet<string>();
         if (db.GetBenefits(0).Count > 0) found.Add(Benefits);
         // Leave allowances count as entered once the "LeaveUnit" setting is non-empty.
-        if (db.GetSetting("LeaveUnit", "").Length > 0) found.Add(LeaveAllowances);
+        if (db.GetSetting(Leave.UnitSetting, "").Length > 0) found.Add(LeaveAllowances);
         if (db.GetDepartments().Count > 0) found.Add(Departments);
         if (db.GetCompany().TemplateFile.Length > 0) found.Add(Template);
         if (db.GetPackageFiles().Count > 0) found.Add(Package);
