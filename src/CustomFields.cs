@@ -120,8 +120,7 @@ public static class CustomFields
             }
             case List:
             {
-                string? choice = MatchChoice(f.ChoiceList, typed);
-                return choice;   // null when it is not one of them
+                return MatchChoice(f.ChoiceList, typed);   // null when it is not one of them
             }
             // Text, and any kind not listed above, is kept as the trimmed text.
             default:

@@ -107,17 +107,17 @@ public static class IncomingForms
         {
             // The new-hire form is tried first, then the other forms. The first reader that
             // returns a form decides the row.
-            var nh = NewHireForm.Read(path);
-            if (nh is not null)
+            var newHire = NewHireForm.Read(path);
+            if (newHire is not null)
             {
-                var e = nh.Employee;
+                var e = newHire.Employee;
                 // Trim lets a first or last name alone count. Both blank means there is nothing to
                 // import.
                 var who = (e.FirstName + " " + e.LastName).Trim();
                 if (who.Length == 0)
                     return new Waiting(path, name, NewHire, "",
                         "No name filled in. It is the blank form, or it was not saved after being filled in.", saved, false);
-                return new Waiting(path, name, NewHire, who, FlagLine(nh.Flags.Count), saved, true);
+                return new Waiting(path, name, NewHire, who, FlagLine(newHire.Flags.Count), saved, true);
             }
             var other = OtherForms.Read(path);
             if (other is not null)

@@ -96,12 +96,12 @@ public partial class InjuryLogWindow : Window
             Injury passed = w.Entry;
             // The date may have moved to another year, so the list reloads on the entry's own
             // year.
-            int is_year = passed.InjuryDate.Year;
+            int year = passed.InjuryDate.Year;
 
             if (Vault.Key != null) Vault.SealInjury(Vault.Key, passed);
 
             _db.SaveInjury(passed);
-            Reload(is_year);
+            Reload(year);
         }
         else Reload(Year);
     }

@@ -6,8 +6,6 @@ namespace StaffFolio;
 // One entry, or one being written.
 public partial class InjuryWindow : Window
 {
-    private readonly List<Employee> _employees;
-
     /// <summary>
     /// This is the object passed in. It is written only when Save passes every check.
     /// </summary>
@@ -17,7 +15,6 @@ public partial class InjuryWindow : Window
     {
         InitializeComponent();
         Entry = entry;
-        _employees = employees;
 
         CaseBox.Text = entry.CaseNumber;
         DateBox.SelectedDate = entry.InjuryDate;

@@ -24,7 +24,7 @@ public partial class LoginWindow : Window
 	private readonly UserList _list;
 	private readonly UserStore _store;
 	private readonly LogInHistory _history;
-	private int _wrong;
+	private int _wrongTries;
 	// Set once this window has made a new key; until the list holding it is saved, nobody logs in with it.
 	private bool _newKey;
 
@@ -162,9 +162,9 @@ public partial class LoginWindow : Window
 
 		// Both unknown names and wrong passwords count, whatever name was typed each time. The
 		// count is never set back while the window is open, not even after a recovery.
-		_wrong++;
+		_wrongTries++;
 		PasswordBox.Clear();
-		if (_wrong >= MaximumTries)
+		if (_wrongTries >= MaximumTries)
 		{
 			LogInHistory.Note(_history, name,
 				"Staff Folio closed after too many wrong passwords", "");
@@ -178,7 +178,7 @@ public partial class LoginWindow : Window
 
 		// Always 1 to 4 here, because the fifth wrong try closes the window first. After three
 		// wrong tries, 5 - 3 = 2 tries are left.
-		var left = MaximumTries - _wrong;
+		var left = MaximumTries - _wrongTries;
 		Say($"The user name or password is not right. {left} {(left == 1 ? "try" : "tries")} left.");
 		PasswordBox.Focus();
 	}

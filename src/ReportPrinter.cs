@@ -111,7 +111,7 @@ public static class ReportPrinter
 
     internal static TableCell Cell(string text, bool bold)
     {
-        var cell = new TableCell(new Paragraph(new Run(text))
+        return new TableCell(new Paragraph(new Run(text))
         {
             Margin = new Thickness(0),
         })
@@ -122,6 +122,5 @@ public static class ReportPrinter
             BorderBrush = System.Windows.Media.Brushes.Gray,
             BorderThickness = new Thickness(0, 0, 0, bold ? 1 : 0.25),
         };
-        return cell;
     }
 }
