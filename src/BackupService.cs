@@ -96,7 +96,7 @@ public static class BackupService
             var documents = 0;
             using (var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create))
             {
-                zip.CreateEntryFromFile(snapshot, "stafffolio.db");
+                zip.CreateEntryFromFile(snapshot, AppPaths.DatabaseFileName);
                 foreach (var folderName in Folders)
                 {
                     var source = Path.Combine(appFolder, folderName);
@@ -182,7 +182,7 @@ public static class BackupService
             using var zip = ZipFile.OpenRead(zipPath);
             var entry = zip.GetEntry(InfoFile);
             // A zip counts as a backup only with both the note and the database inside.
-            if (entry == null || zip.GetEntry("stafffolio.db") == null)
+            if (entry == null || zip.GetEntry(AppPaths.DatabaseFileName) == null)
             {
                 return null;
             }
@@ -358,7 +358,7 @@ public static class BackupService
                 }
             }
             // The key is passed so an encrypted database can be read.
-            if (Database.ReadSchemaVersion(Path.Combine(staging, "stafffolio.db"), key) > 14)
+            if (Database.ReadSchemaVersion(Path.Combine(staging, AppPaths.DatabaseFileName), key) > Database.SchemaVersion)
             {
                 throw new InvalidOperationException("This backup was made by a newer version of Staff Folio. Please update Staff Folio first.");
             }
@@ -375,7 +375,7 @@ public static class BackupService
                     File.Delete(file);
                 }
             }
-            File.Move(Path.Combine(staging, "stafffolio.db"), current.FilePath);
+            File.Move(Path.Combine(staging, AppPaths.DatabaseFileName), current.FilePath);
 
             // Each folder is replaced whole. A folder the backup does not have ends up absent, not
             // kept.

@@ -13,7 +13,7 @@ public partial class DocumentWindow : Window
     {
         InitializeComponent();
         Document = document;
-        var choices = document.Section == "Confidential" ? Choices.ConfidentialDocumentTypes : Choices.GeneralDocumentTypes;
+        var choices = document.Section == EmployeeDocument.Confidential ? Choices.ConfidentialDocumentTypes : Choices.GeneralDocumentTypes;
         TypeBox.ItemsSource = choices;
         // A category not in this section's list falls back to the last choice.
         TypeBox.SelectedItem = choices.Contains(document.Category) ? document.Category : choices[^1];

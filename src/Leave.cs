@@ -130,9 +130,9 @@ public static class Leave
             // less what was taken.
             plans.TryGetValue(type, out LeavePlan? plan);
             decimal accrued = Accrued(plan, hireDate, year, asOf, separationDate);
-            decimal adjusted = mine.Where(e => e.LeaveType == type && e.Kind == "Adjustment")
+            decimal adjusted = mine.Where(e => e.LeaveType == type && e.Kind == LeaveEntry.Adjustment)
                 .Sum(e => e.Amount);
-            decimal taken = mine.Where(e => e.LeaveType == type && e.Kind == "Taken")
+            decimal taken = mine.Where(e => e.LeaveType == type && e.Kind == LeaveEntry.Taken)
                 .Sum(e => e.Amount);
             // Remaining can go below zero when more was taken than earned.
             decimal remaining = accrued + adjusted - taken;
@@ -162,7 +162,7 @@ public static class Leave
         decimal workWeek, bool rolling)
     {
         // Only taken leave counts, so adjustments never use up FMLA weeks.
-        var taken = entries.Where(e => e.Kind == "Taken"
+        var taken = entries.Where(e => e.Kind == LeaveEntry.Taken
             && (e.LeaveType == Fmla || e.CountsAsFmla));
 
         // Rolling runs from just after this day a year ago up to today. On 10 June, a start on 10

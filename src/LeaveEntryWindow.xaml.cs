@@ -59,7 +59,7 @@ public partial class LeaveEntryWindow : Window
         Loaded += (_, _) => AmountBox.Focus();
     }
 
-    private bool IsAdjustment => Entry.Kind == "Adjustment";
+    private bool IsAdjustment => Entry.Kind == LeaveEntry.Adjustment;
 
     /// <summary>
     /// The counts-as-FMLA box is hidden for unpaid FMLA, which is FMLA already, and on an

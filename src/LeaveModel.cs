@@ -43,7 +43,7 @@ public class LeaveEntry
     /// <summary>
     /// The FMLA type itself shows "Unpaid". Other types show "Yes" only when counted toward FMLA.
     /// </summary>
-    public string FmlaText => LeaveType == "FMLA" ? "Unpaid" : (CountsAsFmla ? "Yes" : "");
+    public string FmlaText => LeaveType == Leave.Fmla ? "Unpaid" : (CountsAsFmla ? "Yes" : "");
 }
 
 // Amount used against the amount given, for one kind of leave.

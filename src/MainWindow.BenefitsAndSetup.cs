@@ -424,17 +424,17 @@ namespace StaffFolio
             var none = new RoutedEventArgs();
             switch (key)
             {
-                case "Benefits": BenefitsSetup_Click(this, none); break;
-                case "Leave": LeaveSetup_Click(this, none); break;
-                case "Departments": Departments_Click(this, none); break;
-                case "Template": AgreementSetup_Click(this, none); break;
-                case "Package": PackageSetup_Click(this, none); break;
-                case "Users": Users_Click(this, none); break;
-                case "Confidential": ConfidentialPasswordSetup_Click(this, none); break;
-                case "Restore": Restore_Click(this, none); break;
+                case SetupChecklist.Benefits: BenefitsSetup_Click(this, none); break;
+                case SetupChecklist.LeaveAllowances: LeaveSetup_Click(this, none); break;
+                case SetupChecklist.Departments: Departments_Click(this, none); break;
+                case SetupChecklist.Template: AgreementSetup_Click(this, none); break;
+                case SetupChecklist.Package: PackageSetup_Click(this, none); break;
+                case SetupChecklist.OtherUsers: Users_Click(this, none); break;
+                case SetupChecklist.Confidential: ConfidentialPasswordSetup_Click(this, none); break;
+                case SetupChecklist.Restore: Restore_Click(this, none); break;
                 // Opening the manual is enough to mark that job done. The database is checked
                 // again because the help handler runs first.
-                case "Manual": Help_Click(this, none); (_db)?.SetSetting(SetupChecklist.SettingName("Manual"), "Done"); break;
+                case SetupChecklist.Manual: Help_Click(this, none); _db?.SetSetting(SetupChecklist.SettingName(SetupChecklist.Manual), SetupChecklist.DoneMark); break;
             }
         }
 

@@ -17,11 +17,11 @@ namespace StaffFolio
     public partial class MainWindow : Window
     {
         // Each tab's document list is its own grid, picked by the section it shows.
-        DataGrid GridFor(string section) => section == "Confidential" ? ConfidentialGrid : DocumentsGrid;
+        DataGrid GridFor(string section) => section == EmployeeDocument.Confidential ? ConfidentialGrid : DocumentsGrid;
 
         void LoadDocuments()
         {
-            foreach (var section in new[] { "General", "Confidential" })
+            foreach (var section in new[] { EmployeeDocument.General, EmployeeDocument.Confidential })
                 GridFor(section).ItemsSource = HasSavedEmployee
                     ? _db.GetDocuments(_current.Id, section).Select(Vault.ForScreen).ToList()
                     : new List<EmployeeDocument>();
@@ -111,7 +111,7 @@ namespace StaffFolio
             {
                 // Stored files ending in ".locked" are decrypted into a view copy; all others are
                 // copied as they are.
-                if (doc.StoredPath.EndsWith(".locked", StringComparison.OrdinalIgnoreCase))
+                if (doc.StoredPath.EndsWith(Vault.LockedExtension, StringComparison.OrdinalIgnoreCase))
                 {
                     // Without a vault key a locked file cannot be decrypted, so opening stops here
                     // without a message.
@@ -151,7 +151,7 @@ namespace StaffFolio
             {
                 var edited = window.Document;
                 // A confidential document's wording is sealed again before saving whenever the vault key is available.
-                if (edited.Section == "Confidential" && Vault.Key != null)
+                if (edited.Section == EmployeeDocument.Confidential && Vault.Key != null)
                     Vault.SealWording(Vault.Key, edited);
                 _db.SaveDocument(edited);
             }

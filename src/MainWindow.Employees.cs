@@ -420,8 +420,8 @@ public partial class MainWindow : Window
         MarkFlags(result.Flags);
         _pendingFormPath = path;
         _pendingSection = EmployeeDocument.General;
-        _pendingCategory = "New-hire form";
-        _pendingTitle = "New-hire form";
+        _pendingCategory = Choices.NewHireFormType;
+        _pendingTitle = Choices.NewHireFormType;
         _dirty = true;
         EmployeeHeading.Text = result.Employee.FirstName + " " + result.Employee.LastName + "  (from a new-hire form, not saved yet)";
         Tabs.SelectedIndex = 0;

@@ -275,7 +275,7 @@ namespace StaffFolio
             var document = new EmployeeDocument
             {
                 EmployeeId = _current.Id,
-                Section = "General",
+                Section = EmployeeDocument.General,
                 Category = "Other",
                 Title = title,
                 OriginalName = Path.GetFileName(path)
@@ -330,7 +330,7 @@ namespace StaffFolio
             // Nothing is saved yet. The pending fields and _dirty make the next Save file the form
             // with this title. The signed date is added only when the form has one.
             _pendingFormPath = path;
-            _pendingSection = "General";
+            _pendingSection = EmployeeDocument.General;
             _pendingCategory = "Other";
             _pendingTitle = "Personal details update" + (answers.Get("sf_signed_date").Length > 0 ? " (" + answers.Get("sf_signed_date") + ")" : "");
             _dirty = true;
@@ -642,7 +642,7 @@ namespace StaffFolio
             _pendingSection = window.Section;
             // The category follows the section, so a confidential scan is not filed under a
             // general category.
-            _pendingCategory = window.Section == "Confidential" ? "Other confidential" : "Other";
+            _pendingCategory = window.Section == EmployeeDocument.Confidential ? "Other confidential" : "Other";
             _pendingTitle = "Scanned record";
             _dirty = true;
             SavedText.Text = "";
@@ -653,7 +653,7 @@ namespace StaffFolio
 
             string message = $"{window.Values.Count} values have been filled in. Check them, then click Save.\n\n" +
                 "When you save, the document is filed under " +
-                (window.Section == "Confidential" ? "Confidential Records." : "Documents.");
+                (window.Section == EmployeeDocument.Confidential ? "Confidential Records." : "Documents.");
 
             if (notFilled.Count > 0)
             {
@@ -767,7 +767,7 @@ namespace StaffFolio
 
             string path = window.ChosenPath!;
             // Routing uses the kind read from the file, not the button that was pressed.
-            if (IncomingForms.Look(path).Kind == "New-hire form")
+            if (IncomingForms.Look(path).Kind == IncomingForms.NewHire)
                 ImportNewHireFormFile(path);
             else
                 ImportOtherFormFile(path);

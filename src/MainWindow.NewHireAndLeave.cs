@@ -242,8 +242,8 @@ namespace StaffFolio
                 $".  Remaining {Leave.Number(f.Remaining)} {unit} ({Aid(f.Remaining)} weeks).";
         }
 
-        private void AddLeaveTaken_Click(object sender, RoutedEventArgs e) => AddLeaveEntry("Taken");
-        private void AddLeaveAdjustment_Click(object sender, RoutedEventArgs e) => AddLeaveEntry("Adjustment");
+        private void AddLeaveTaken_Click(object sender, RoutedEventArgs e) => AddLeaveEntry(LeaveEntry.Taken);
+        private void AddLeaveAdjustment_Click(object sender, RoutedEventArgs e) => AddLeaveEntry(LeaveEntry.Adjustment);
 
         private void AddLeaveEntry(string kind)
         {
@@ -433,7 +433,7 @@ namespace StaffFolio
                     "The new-hire package is meant to go out after approval. Open the email anyway?",
                     "Staff Folio", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes)
                 return;
-            if (files.All(f => f.Kind != "Job description") &&
+            if (files.All(f => f.Kind != NewHirePackage.JobDescription) &&
                 MessageBox.Show(this,
                     $"No job description is stored for the position \"{employee.Position}\".\n\n" +
                     "Open the email without a job description?",

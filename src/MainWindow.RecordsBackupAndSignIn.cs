@@ -18,9 +18,9 @@ public partial class MainWindow : Window
     private List<HrRecord> _records = new();
     private LicenseStatus _license = new(LicenseState.Licensed, 0);
     private string _statusBase = "";
-    private string _pendingSection = "General";
-    private string _pendingCategory = "New-hire form";
-    private string _pendingTitle = "New-hire form";
+    private string _pendingSection = EmployeeDocument.General;
+    private string _pendingCategory = Choices.NewHireFormType;
+    private string _pendingTitle = Choices.NewHireFormType;
 
     private readonly List<(Control Box, Brush? Colour, object Tip)> _flagged = new();
     private Agreement _agreement = new();
@@ -105,13 +105,13 @@ public partial class MainWindow : Window
     private void LoadRecords()
     {
         _records = HasSavedEmployee ? _db!.GetRecords(_current!.Id).Select(Vault.ForScreen).ToList() : new List<HrRecord>();
-        ReviewGrid.ItemsSource = _records.Where(x => x.Kind == "Review").ToList();
-        DisciplineGrid.ItemsSource = _records.Where(x => x.Kind == "Discipline").ToList();
+        ReviewGrid.ItemsSource = _records.Where(x => x.Kind == HrRecord.Review).ToList();
+        DisciplineGrid.ItemsSource = _records.Where(x => x.Kind == HrRecord.Discipline).ToList();
         // With Date2 set, OrderBy(!HasValue) puts dated training first, oldest Date2 first, and
         // undated training last.
-        TrainingGrid.ItemsSource = _records.Where(x => x.Kind == "Training")
+        TrainingGrid.ItemsSource = _records.Where(x => x.Kind == HrRecord.Training)
             .OrderBy(x => !x.Date2.HasValue).ThenBy(x => x.Date2).ToList();
-        EquipmentGrid.ItemsSource = _records.Where(x => x.Kind == "Equipment")
+        EquipmentGrid.ItemsSource = _records.Where(x => x.Kind == HrRecord.Equipment)
             .OrderBy(x => x.Date2.HasValue).ToList();
         ShowSeparation();
     }
@@ -146,7 +146,7 @@ public partial class MainWindow : Window
         Line("Note", separation.Note);
         SeparationText.Text = string.Join("\n", lines);
 
-        var unreturned = _records.Where(x => x.Kind == "Equipment" && !x.Date2.HasValue)
+        var unreturned = _records.Where(x => x.Kind == HrRecord.Equipment && !x.Date2.HasValue)
             .Select(x => x.Reference.Length > 0 ? x.Title + " (" + x.Reference + ")" : x.Title)
             .ToList();
         SeparationEquipmentText.Text = unreturned.Count == 0 ? "" : "Equipment not yet returned:  " + string.Join(",  ", unreturned);
@@ -154,9 +154,9 @@ public partial class MainWindow : Window
 
     private DataGrid RecordGridFor(string kind) => kind switch
     {
-        "Discipline" => DisciplineGrid,
-        "Training" => TrainingGrid,
-        "Equipment" => EquipmentGrid,
+        HrRecord.Discipline => DisciplineGrid,
+        HrRecord.Training => TrainingGrid,
+        HrRecord.Equipment => EquipmentGrid,
         _ => ReviewGrid,
     };
 
@@ -171,7 +171,7 @@ public partial class MainWindow : Window
         {
             EmployeeId = _current!.Id,
             Kind = kind,
-            Date = kind == "Training" ? null : DateTime.Today,
+            Date = kind == HrRecord.Training ? null : DateTime.Today,
         };
         EditRecord(record);
     }
@@ -197,15 +197,15 @@ public partial class MainWindow : Window
     private void EditRecord(HrRecord record)
     {
         var categories = _db!.GetRecordCategories(record.Kind);
-        if (record.Kind == "Discipline")
-            categories = categories.Select(Vault.Show).Where(c => c != "(cannot be read)").Distinct().OrderBy(c => c).ToList();
+        if (record.Kind == HrRecord.Discipline)
+            categories = categories.Select(Vault.Show).Where(c => c != Vault.CannotBeRead).Distinct().OrderBy(c => c).ToList();
         var window = new HrRecordWindow(record, categories) { Owner = this };
         if (window.ShowDialog() == true)
         {
             var saved = window.Record;
             // Discipline records are sealed with Vault.Key before saving, and only while that key
             // is set.
-            if (saved.Kind == "Discipline" && Vault.Key != null)
+            if (saved.Kind == HrRecord.Discipline && Vault.Key != null)
                 Vault.SealRecord(Vault.Key, saved);
             _db.SaveRecord(saved);
         }

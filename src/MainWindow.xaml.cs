@@ -230,9 +230,9 @@ namespace StaffFolio
             var doc = new EmployeeDocument
             {
                 EmployeeId = emp.Id,
-                Section = "General",
-                Category = "Employment agreement",
-                Title = "Employment agreement",
+                Section = EmployeeDocument.General,
+                Category = Choices.AgreementType,
+                Title = Choices.AgreementType,
                 OriginalName = Path.GetFileName(output),
             };
             doc.StoredPath = DocumentStore.Import(_db, emp.Id, doc.Section, output, true);
@@ -493,9 +493,9 @@ namespace StaffFolio
             var form = new EmployeeDocument
             {
                 EmployeeId = _current.Id,
-                Section = "General",
-                Category = "Agreement approval",
-                Title = "Agreement approval",
+                Section = EmployeeDocument.General,
+                Category = Choices.ApprovalFormType,
+                Title = Choices.ApprovalFormType,
                 OriginalName = Path.GetFileName(dialog.FileName),
             };
             form.StoredPath = DocumentStore.Import(_db, _current.Id, form.Section, dialog.FileName, false);

@@ -42,7 +42,7 @@ public partial class PackageSetupWindow : Window
         // that list is not shown here.
         GeneralGrid.ItemsSource = NewHirePackage.GeneralKinds
             .SelectMany(kind => all.Where(f => f.Kind == kind)).ToList();
-        JobGrid.ItemsSource = all.Where(f => f.Kind == "Job description")
+        JobGrid.ItemsSource = all.Where(f => f.Kind == NewHirePackage.JobDescription)
             .OrderBy(f => f.Position, StringComparer.OrdinalIgnoreCase).ToList();
 
         // This uses the same lookup as AddJob_Click, so a position listed here is one that Add
@@ -80,7 +80,7 @@ public partial class PackageSetupWindow : Window
 
     private void AddGeneral_Click(object sender, RoutedEventArgs e)
     {
-        var kind = KindBox.SelectedItem as string ?? "Employee handbook";
+        var kind = KindBox.SelectedItem as string ?? NewHirePackage.Handbook;
         // "Other document" can hold several files, so it never asks to replace one.
         var existing = kind == "Other document" ? null
             : _db.GetPackageFiles().FirstOrDefault(f => f.Kind == kind);
@@ -108,7 +108,7 @@ public partial class PackageSetupWindow : Window
 
         var source = ChooseFile("Choose the job description for " + position);
         if (source == null) return;
-        if (Store("Job description", position, source) && existing != null) RemoveReplaced(existing);
+        if (Store(NewHirePackage.JobDescription, position, source) && existing != null) RemoveReplaced(existing);
         // This clears the box after any chosen file, even if storing it failed.
         PositionBox.Text = "";
         LoadFiles();
@@ -136,7 +136,7 @@ public partial class PackageSetupWindow : Window
     {
         if ((sender as DataGrid)?.SelectedItem is not PackageFile file) return;
         // This fills the pickers, so a following Add File offers to replace the selected entry.
-        if (file.Kind == "Job description") PositionBox.Text = file.Position;
+        if (file.Kind == NewHirePackage.JobDescription) PositionBox.Text = file.Position;
         else KindBox.SelectedItem = file.Kind;
     }
 

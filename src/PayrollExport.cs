@@ -45,7 +45,7 @@ public static class PayrollExport
         columns.Insert(columns.IndexOf("Hire date") + 1, SeparationDate);
         columns.AddRange([PayRate, PayType, PayEffective]);
         // FMLA is offered here but is not among the usual columns.
-        columns.AddRange(Leave.PaidTypes.Append("FMLA").Select(t => LeaveColumn(t, data.LeaveUnit)));
+        columns.AddRange(Leave.PaidTypes.Append(Leave.Fmla).Select(t => LeaveColumn(t, data.LeaveUnit)));
         // A custom field whose name matches a built-in column, ignoring case, gets " (custom)" so
         // the two never share a header.
         columns.AddRange(data.CustomFields.Select(f => columns.Contains(f.Name, StringComparer.OrdinalIgnoreCase) ? f.Name + " (custom)" : f.Name));
@@ -64,7 +64,7 @@ public static class PayrollExport
     public static List<Employee> Choose(IEnumerable<Employee> employees, string who, string department, string employmentType) =>
         [.. employees
             .Where(e => (who == Everyone || (who == ActiveOnly ? e.Status == Choices.Statuses[0] : e.Status != Choices.Statuses[^1]))
-                && (department == "All departments" || (department == "(No department)" ? e.Department.Length == 0 : string.Equals(e.Department, department, StringComparison.OrdinalIgnoreCase)))
+                && (department == Reports.AllDepartments || (department == Reports.NoDepartment ? e.Department.Length == 0 : string.Equals(e.Department, department, StringComparison.OrdinalIgnoreCase)))
                 && (employmentType.Length == 0 || e.EmploymentType == employmentType))
             .OrderBy(e => e.LastName, StringComparer.OrdinalIgnoreCase).ThenBy(e => e.FirstName, StringComparer.OrdinalIgnoreCase)];
 
@@ -97,7 +97,7 @@ public static class PayrollExport
 
         var rates = payRates.ToLookup(p => p.EmployeeId);
         // Leave counts toward the range by its start date alone, and only entries of kind "Taken".
-        var taken = data.LeaveEntries.Where(x => x.Kind == "Taken" && x.StartDate.Date >= from && x.StartDate.Date <= to).ToLookup(x => x.EmployeeId);
+        var taken = data.LeaveEntries.Where(x => x.Kind == LeaveEntry.Taken && x.StartDate.Date >= from && x.StartDate.Date <= to).ToLookup(x => x.EmployeeId);
         // Custom columns are the last ones AllColumns adds, so they are taken from the end by
         // count.
         List<string> custom = available.Skip(available.Count - data.CustomFields.Count).ToList();
@@ -120,7 +120,7 @@ public static class PayrollExport
                 else if (own >= 0) cells[c] = CustomFields.ForReport(data.CustomFields[own], values?.GetValueOrDefault(data.CustomFields[own].Id));
                 else
                 {
-                    string? type = Leave.PaidTypes.Append("FMLA").FirstOrDefault(t => LeaveColumn(t, data.LeaveUnit) == column);
+                    string? type = Leave.PaidTypes.Append(Leave.Fmla).FirstOrDefault(t => LeaveColumn(t, data.LeaveUnit) == column);
                     // With no leave of a type the sum is 0, so leave columns show 0 rather than
                     // blank.
                     if (type is not null) cells[c] = taken[e.Id].Where(x => x.LeaveType == type).Sum(x => x.Amount);

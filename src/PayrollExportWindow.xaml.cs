@@ -150,7 +150,7 @@ public partial class PayrollExportWindow : Window
         // Each relist makes fresh choices, all ticked, so unticking is lost whenever a filter
         // changes.
         _employees = PayrollExport.Choose(_data.Employees, WhoBox.SelectedItem as string ?? "Current employees (not Terminated)",
-                DepartmentBox.SelectedItem as string ?? "All departments", type == AnyType ? "" : type)
+                DepartmentBox.SelectedItem as string ?? Reports.AllDepartments, type == AnyType ? "" : type)
             .Select(e => new EmployeeChoice { Employee = e }).ToList();
         EmployeeBox.ItemsSource = _employees;
         ShowCount();

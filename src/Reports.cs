@@ -336,7 +336,7 @@ public static class Reports
         var standard = data.LeavePlans.Where(p => p.OwnerId == 0).ToList();
         var own = data.LeavePlans.Where(p => p.OwnerId != 0).ToLookup(p => p.OwnerId);
         var changes = data.HoursHistory.ToLookup(h => h.EmployeeId);
-        foreach (var e in current.Where(e => e.EmploymentType == "Part-time"))
+        foreach (var e in current.Where(e => e.EmploymentType == PartTime.Type))
         {
             var plans = PlansFor(data, e, standard, own);
             var row = new List<object> { Name(e), e.Position, e.Department, e.HireDate, e.HoursPerWeek,
@@ -362,11 +362,11 @@ public static class Reports
 
         // There is no lower bound, so certifications that have already expired stay listed.
         // Records of employees who left or are outside the department drop out through byId.
-        foreach (var r in data.Records.Where(r => r.Kind == "Training" && r.Date2 is not null && r.Date2 <= limit))
+        foreach (var r in data.Records.Where(r => r.Kind == HrRecord.Training && r.Date2 is not null && r.Date2 <= limit))
             if (byId.TryGetValue(r.EmployeeId, out var e) && r.Date2 is DateTime expires)
                 rows.Add((expires, result.For(e.Id, new object[] { Name(e), e.Department, r.Title, "Certification", expires, HrRecords.ExpiryText(expires, today) })));
 
-        foreach (var group in data.Records.Where(r => r.Kind == "Review" && r.Date is not null).GroupBy(r => r.EmployeeId))
+        foreach (var group in data.Records.Where(r => r.Kind == HrRecord.Review && r.Date is not null).GroupBy(r => r.EmployeeId))
         {
             if (!byId.TryGetValue(group.Key, out var e)) continue;
             // Only the most recent review, by its date, counts, and its second date is when the

@@ -40,7 +40,7 @@ public partial class ReportsWindow : Window
     }
 
     /// <summary>The department chosen in the box, where one is chosen.</summary>
-    private string Department => DepartmentBox.SelectedItem as string ?? "All departments";
+    private string Department => DepartmentBox.SelectedItem as string ?? Reports.AllDepartments;
 
     private void Choice_Changed(object sender, SelectionChangedEventArgs e)
     {
@@ -359,7 +359,7 @@ public partial class ReportsWindow : Window
         var department = Department;
         // Neither choice is a single department with one manager. "All departments" is also what
         // Department gives when nothing is chosen.
-        if (department == "All departments" || department == "(No department)")
+        if (department == Reports.AllDepartments || department == Reports.NoDepartment)
         {
             Tell("Choose one department in the Department box first. The report for that department is emailed to its manager.");
             return;

@@ -21,7 +21,7 @@ public partial class ScanImportWindow : Window
     /// <summary>
     /// Any choice other than the confidential text files under General.
     /// </summary>
-    public string Section => (string)SectionBox.SelectedItem == ConfidentialFile ? "Confidential" : "General";
+    public string Section => (string)SectionBox.SelectedItem == ConfidentialFile ? EmployeeDocument.Confidential : EmployeeDocument.General;
 
     public Dictionary<string, string> Values { get; } = new();
 

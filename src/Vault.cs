@@ -267,7 +267,7 @@ public static class Vault
 	public static void SaveNewDocument(Database db, EmployeeDocument d)
 	{
 		// Without a key the document is saved in the open, and NeedsEncrypting reports it later.
-		string? removable = d.Section == "Confidential" && Key is not null
+		string? removable = d.Section == EmployeeDocument.Confidential && Key is not null
 			? SealDocument(db, Key, d)
 			: null;
 		db.SaveDocument(d);
@@ -335,7 +335,7 @@ public static class Vault
 	// come back as they are.
 	public static HrRecord ForScreen(HrRecord r)
 	{
-		if (r.Kind != "Discipline") return r;
+		if (r.Kind != HrRecord.Discipline) return r;
 		r.Title = Show(r.Title);
 		r.Category = Show(r.Category);
 		r.Person = Show(r.Person);
@@ -389,8 +389,8 @@ public static class Vault
 		db.GetAllContractorDocuments().Select(d => Contractors.FullPath(db, d)).Where(Secure.Exists);
 
 	public static bool NeedsEncrypting(Database db) =>
-		db.GetDocumentsInSection("Confidential").Any(d => !IsSealed(db, d))
-		|| db.GetAllRecords(new[] { "Discipline" }).Any(r => !IsSealed(r))
+		db.GetDocumentsInSection(EmployeeDocument.Confidential).Any(d => !IsSealed(db, d))
+		|| db.GetAllRecords(new[] { HrRecord.Discipline }).Any(r => !IsSealed(r))
 		|| db.GetInjuries().Any(x => !IsSealed(x))
 		|| ContractorFiles(db).Any(f => !IsSealedFile(f));
 
@@ -399,7 +399,7 @@ public static class Vault
 	public static int EncryptAll(Database db, byte[] key)
 	{
 		int count = 0;
-		foreach (var d in db.GetDocumentsInSection("Confidential").Where(d => !IsSealed(db, d)))
+		foreach (var d in db.GetDocumentsInSection(EmployeeDocument.Confidential).Where(d => !IsSealed(db, d)))
 		{
 			string? removable = SealDocument(db, key, d);
 			// Each item is saved before its plain file is deleted, so a failure partway leaves
@@ -408,7 +408,7 @@ public static class Vault
 			if (removable is not null) Secure.Delete(removable);
 			count++;
 		}
-		foreach (var r in db.GetAllRecords(new[] { "Discipline" }).Where(r => !IsSealed(r)))
+		foreach (var r in db.GetAllRecords(new[] { HrRecord.Discipline }).Where(r => !IsSealed(r)))
 		{
 			SealRecord(key, r);
 			db.SaveRecord(r);
@@ -437,7 +437,7 @@ public static class Vault
 	public static int DecryptAll(Database db, byte[] key)
 	{
 		int count = 0;
-		foreach (var d in db.GetDocumentsInSection("Confidential"))
+		foreach (var d in db.GetDocumentsInSection(EmployeeDocument.Confidential))
 		{
 			// Skipped when neither the file nor the words are locked.
 			if (!IsLockedPath(d.StoredPath)
@@ -449,7 +449,7 @@ public static class Vault
 			if (removable is not null) Secure.Delete(removable);
 			count++;
 		}
-		foreach (var r in db.GetAllRecords(new[] { "Discipline" }))
+		foreach (var r in db.GetAllRecords(new[] { HrRecord.Discipline }))
 		{
 			if (!new[] { r.Title, r.Category, r.Person, r.Reference, r.Detail }.Any(IsSealedText)) continue;
 			UnsealRecord(key, r);
