@@ -230,16 +230,16 @@ namespace StaffFolio
                    System.Globalization.NumberStyles.Number,
                    System.Globalization.CultureInfo.InvariantCulture, out decimal w) && w > 0 ? w : unit == "hours" ? 40 : 5;
             // An amount in weeks of that working week.
-            string Aid(decimal amount) => Leave.Number(amount / week);
+            string Weeks(decimal amount) => Leave.Number(amount / week);
             // Rolling twelve months applies only when the setting equals the second period. Any
             // other stored value counts as the calendar year.
             bool rolling = _db.GetSetting(Leave.FmlaPeriodSetting, Leave.FmlaPeriods[0]) == Leave.FmlaPeriods[1];
             var f = Leave.FmlaFor(_leaveEntries, year, today, week, rolling);
             FmlaText.Text = $"{(rolling ? "The 12 months before today" : $"Calendar year {year}")}:  " +
                 $"entitlement 12 weeks ({Leave.Number(f.Entitlement)} {unit}).  " +
-                $"Used {Leave.Number(f.Used)} {unit} ({Aid(f.Used)} weeks)" +
+                $"Used {Leave.Number(f.Used)} {unit} ({Weeks(f.Used)} weeks)" +
                 (f.PaidAlongside > 0 ? $", of which {Leave.Number(f.PaidAlongside)} {unit} was paid leave used alongside it" : "") +
-                $".  Remaining {Leave.Number(f.Remaining)} {unit} ({Aid(f.Remaining)} weeks).";
+                $".  Remaining {Leave.Number(f.Remaining)} {unit} ({Weeks(f.Remaining)} weeks).";
         }
 
         private void AddLeaveTaken_Click(object sender, RoutedEventArgs e) => AddLeaveEntry(LeaveEntry.Taken);
