@@ -56,7 +56,7 @@ public partial class UserWindow : Window
 		CurrentPanel.Visibility = Show(mode == UserWindowMode.ChangeOwn);
 		AdminBox.Visibility = AdminHint.Visibility = Show(mode == UserWindowMode.Add);
 		NewLabel.Text = (mode is UserWindowMode.First or UserWindowMode.Add ? "Password" : "New password")
-			+ " (at least 8 characters) *";
+			+ $" (at least {Users.MinimumPasswordLength} characters) *";
 
 		switch (mode)
 		{
